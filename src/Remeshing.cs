@@ -93,6 +93,18 @@ public sealed record RemeshRequest
     }
 }
 
+/// <summary>
+/// What the worker returns: the remeshed surface, with each face a list of vertex indices (quads
+/// for position symmetry 4, triangles for 6), the field it was traced from, and its diagnostics.
+/// </summary>
+public sealed record RemeshResult(
+    IReadOnlyList<Vector3> Vertices,
+    IReadOnlyList<IReadOnlyList<uint>> Faces,
+    IReadOnlyList<FieldSample> FieldSamples,
+    IReadOnlyList<OrientationSingularity> OrientationSingularities,
+    IReadOnlyList<PositionSingularity> PositionSingularities,
+    RemeshDiagnostics Diagnostics);
+
 public sealed record FieldSample(Vector3 Point, Vector3 Normal, Vector3 Orientation, Vector3 Position);
 
 public sealed record OrientationSingularity(uint Face, int Index, Vector3 Point);

@@ -126,6 +126,8 @@ public sealed class WorkerRunner
         }
         catch (JsonException) { return false; }
         catch (KeyNotFoundException) { return false; }
+        // Valid JSON of another shape, such as 42, [1] or a number for phase, lands here.
+        catch (InvalidOperationException) { return false; }
     }
 
     private static void TryKill(Process process)
@@ -136,3 +138,27 @@ public sealed class WorkerRunner
         catch (InvalidOperationException) { }
     }
 }
+
+/// <summary>
+/// How one job finds and runs the worker; every value has a default, so new() is a working set.
+/// </summary>
+public sealed record WorkerOptions
+{
+    // Null falls through to the other places WorkerLocator.Resolve looks.
+    public string? ExecutablePath { get; init; }
+
+    // Null uses the system temporary folder.
+    public string? TemporaryRoot { get; init; }
+
+    public TimeSpan Timeout { get; init; } = TimeSpan.FromMinutes(10);
+
+    // Keeps the job folder after the run, for inspecting what was sent and received.
+    public bool KeepFiles { get; init; }
+
+    public WorkerOptions() { }
+}
+
+public sealed record WorkerProgress(string Phase, float Progress);
+
+public sealed class WorkerException(string message, Exception? innerException = null)
+    : Exception(message, innerException);
