@@ -1,5 +1,4 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
+using System.Numerics;
 
 namespace InstantMeshPlus.Core;
 
@@ -83,7 +82,7 @@ public sealed record RemeshSettings
     public RemeshSettings() { }
 }
 
-public sealed record TriangleMesh(IReadOnlyList<System.Numerics.Vector3> Vertices, IReadOnlyList<uint> TriangleIndices)
+public sealed record TriangleMesh(IReadOnlyList<Vector3> Vertices, IReadOnlyList<uint> TriangleIndices)
 {
     public int TriangleCount => TriangleIndices.Count / 3;
 
@@ -113,18 +112,18 @@ public sealed record TriangleMesh(IReadOnlyList<System.Numerics.Vector3> Vertice
     /// <summary>
     /// A vector is finite only when all three components are neither NaN nor infinite.
     /// </summary>
-    internal static bool IsFinite(System.Numerics.Vector3 value) =>
+    internal static bool IsFinite(Vector3 value) =>
         float.IsFinite(value.X) && float.IsFinite(value.Y) && float.IsFinite(value.Z);
 }
 
-public sealed record OrientationConstraint(System.Numerics.Vector3 Point, System.Numerics.Vector3 Direction, float Weight = 1);
-public sealed record PositionConstraint(System.Numerics.Vector3 Point, System.Numerics.Vector3 Anchor, float Weight = 1);
+public sealed record OrientationConstraint(Vector3 Point, Vector3 Direction, float Weight = 1);
+public sealed record PositionConstraint(Vector3 Point, Vector3 Anchor, float Weight = 1);
 
 public sealed record CurveGuide(
-    IReadOnlyList<System.Numerics.Vector3> Points,
+    IReadOnlyList<Vector3> Points,
     GuideMode Mode = GuideMode.Orientation,
     float Weight = 1);
 
 public sealed record SingularityPath(
-    IReadOnlyList<System.Numerics.Vector3> Points,
+    IReadOnlyList<Vector3> Points,
     FieldKind Field = FieldKind.Orientation);
