@@ -78,8 +78,6 @@ public sealed record RemeshSettings
         if (!float.IsFinite(ProjectionTolerance) || ProjectionTolerance < 0)
             throw new ArgumentOutOfRangeException(nameof(ProjectionTolerance), "Projection tolerance must be finite and non-negative.");
     }
-
-    public RemeshSettings() { }
 }
 
 public sealed record TriangleMesh(IReadOnlyList<Vector3> Vertices, IReadOnlyList<uint> TriangleIndices)

@@ -154,8 +154,6 @@ public sealed record WorkerOptions
 
     // Keeps the job folder after the run, for inspecting what was sent and received.
     public bool KeepFiles { get; init; }
-
-    public WorkerOptions() { }
 }
 
 public sealed record WorkerProgress(string Phase, float Progress);
