@@ -25,7 +25,7 @@ public static class WorkerLocator
                 return path;
         }
         throw new FileNotFoundException(
-            "Could not locate InstantMeshPlus.Worker.exe. Place it beside the plugin, set " +
+            $"Could not locate {ExecutableName}. Place it beside the plugin, set " +
             "INSTANT_MESH_PLUS_WORKER, or provide WorkerOptions.ExecutablePath.");
     }
 }
